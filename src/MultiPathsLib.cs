@@ -905,4 +905,119 @@ namespace ClipperMultiPathsLib
 			return true;
     }
 	}; //MpsArc
+
+  /// <summary>
+  /// The Bezier segments' shared flattening and reconstruction; the curve's degree is Count - 1.
+  /// </summary>
+  public abstract class MpsBezier : MultiPathSegment
+  {
+    // The curve parameter of each point that Flatten handed to FlattenAdd, in order.
+    private List<double> flatT = new List<double>();
+
+    public MpsBezier(MultiPath owner, UInt16 index) : base(owner, index) { }
+
+    // de Casteljau's algorithm with t0 in its first levels and t1 in the rest (the curve's
+    // blossom): t0Levels == Count - 1 gives the point at t0, and t0Levels from Count - 2 down
+    // to 1 give the inner control points of the piece of the curve from t0 to t1.
+    private DoublePoint Blossom(double t0, double t1, int t0Levels)
+    {
+      DoublePoint[] pts = new DoublePoint[Count];
+      for (int i = 0; i < Count; i++) pts[i] = new DoublePoint(ctrls[i]);
+      for (int level = 0; level < Count - 1; level++)
+      {
+        double t = level < t0Levels ? t0 : t1;
+        for (int i = 0; i < Count - 1 - level; i++)
+          pts[i] = new DoublePoint(pts[i].X + (pts[i + 1].X - pts[i].X) * t,
+            pts[i].Y + (pts[i + 1].Y - pts[i].Y) * t);
+      }
+      return pts[0];
+    }
+
+    internal override void Flatten()
+    {
+      if (!IsValid()) { base.Flatten(); return; }
+      // A chord over a parameter step h strays at most h*h/8 times the largest second derivative
+      // from the curve, and that is at most n(n-1) times the largest second difference of the
+      // control points.
+      int n = Count - 1;
+      double maxDiff = 0;
+      for (int i = 0; i + 2 <= n; i++)
+      {
+        double dx = ctrls[i].X - 2.0 * ctrls[i + 1].X + ctrls[i + 2].X;
+        double dy = ctrls[i].Y - 2.0 * ctrls[i + 1].Y + ctrls[i + 2].Y;
+        maxDiff = Math.Max(maxDiff, Math.Sqrt(dx * dx + dy * dy));
+      }
+      int steps = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(n * (n - 1) * maxDiff / (8 * GetPrecision()))));
+
+      flatT.Clear();
+      IntPoint lastPt = ctrls[0];
+      for (int i = 0; i <= steps; i++)
+      {
+        double t = (double)i / steps;
+        IntPoint ip = i == steps ? ctrls[n] : new IntPoint(Blossom(t, 0, n));
+        // FlattenAdd skips a point equal to the one before, so flatT does too. The end point
+        // takes t = 1 from the point it repeats.
+        if (i > 0 && ip == lastPt)
+        {
+          if (i == steps) flatT[flatT.Count - 1] = 1;
+          continue;
+        }
+        flatT.Add(t);
+        owner.FlattenAdd(this, ip);
+        lastPt = ip;
+      }
+    }
+
+    // The sort word of this segment's k-th flattened point is flattenOffset + 2k. A point that a
+    // clip inserted takes the odd value between its neighbours' and lies on the chord between them.
+    private double GetT(IntPoint pt)
+    {
+      double k = Math.Min((UInt16)(pt.Z - flattenOffset) / 2.0, flatT.Count - 1);
+      int i = (int)k;
+      if (i == k) return flatT[i];
+      DoublePoint a = Blossom(flatT[i], 0, Count - 1), b = Blossom(flatT[i + 1], 0, Count - 1);
+      double dx = b.X - a.X, dy = b.Y - a.Y;
+      double u = ((pt.X - a.X) * dx + (pt.Y - a.Y) * dy) / (dx * dx + dy * dy);
+      return flatT[i] + Math.Max(0, Math.Min(1, u)) * (flatT[i + 1] - flatT[i]);
+    }
+
+    internal override bool Reconstruct(IntPoint startPt, IntPoint endPt, MultiPath mp)
+    {
+      List<IntPoint> path = new List<IntPoint>();
+      if (!IsValid() || flatT.Count == 0)
+      {
+        path.Add(startPt);
+        path.Add(endPt);
+        mp.NewMultiPathSegment(CurveType.Line, path);
+        return false;
+      }
+
+      double t0 = GetT(startPt), t1 = GetT(endPt);
+      path.Add(startPt);
+      for (int i = Count - 2; i > 0; i--) path.Add(new IntPoint(Blossom(t0, t1, i)));
+      path.Add(endPt);
+      // Rounding can merge the points of a tiny piece, which Add then drops.
+      if (mp.NewMultiPathSegment(curvetype, path).IsValid()) return true;
+      mp.RemoveLast();
+      return false;
+    }
+  }; //MpsBezier
+
+  public class MpsCBezier : MpsBezier
+  {
+    public MpsCBezier(MultiPath owner, UInt16 index) : base(owner, index)
+    {
+      curvetype = CurveType.CubicBezier;
+      maxCtrlPts = 4;
+    }
+  }; //MpsCBezier
+
+  public class MpsQBezier : MpsBezier
+  {
+    public MpsQBezier(MultiPath owner, UInt16 index) : base(owner, index)
+    {
+      curvetype = CurveType.QuadBezier;
+      maxCtrlPts = 3;
+    }
+  }; //MpsQBezier
 }
