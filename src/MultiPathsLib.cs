@@ -92,9 +92,10 @@ namespace ClipperMultiPathsLib
         Math.Abs(((vert1.Z >> 16) & 0xFFFF7FFFFFFFL) - ((vert2.Z >> 16) & 0xFFFF7FFFFFFFL)) < 2)
       {
         // Sort values 2 apart with segment indexes equal or one apart (bit 47 ignored) means the
-        // two points straddle a segment junction. The odd midpoint is added to whichever Z has no
-        // sort or marker bits set.
-        intersectPt.Z = ((vert1.Z & ~0x80000000FFFFL) != 0 ? vert2.Z : vert1.Z) + (((vert1.Z & 0xFFFF) + (vert2.Z & 0xFFFF)) / 2);
+        // two points straddle a segment junction. The edge between them belongs to the segment of
+        // the later point (the larger sort), so the odd midpoint is added to that Z with its sort
+        // and marker bits cleared.
+        intersectPt.Z = (((vert1.Z & 0xFFFF) > (vert2.Z & 0xFFFF) ? vert1.Z : vert2.Z) & ~0x80000000FFFFL) + (((vert1.Z & 0xFFFF) + (vert2.Z & 0xFFFF)) / 2);
       }
       else if ((vert1.Z & 0xFFFFFFFFL) == 0)
         intersectPt.Z = (vert2.Z & ~(1L << 47)) + 1;
@@ -573,6 +574,8 @@ namespace ClipperMultiPathsLib
       if (startId != endId) throw new MultiPathException("Reconstruct error: mixing segments");
 
       MultiPathSegment mps = segments[startId];
+			if (IsClosed)
+				RemoveClosingLineSeg();
       if (mps.curvetype == CurveType.Line)
       {
         result.NewMultiPathSegment(CurveType.Line, flatPath);
@@ -602,9 +605,6 @@ namespace ClipperMultiPathsLib
         if (isReversed) mps1.Reverse();
       }
       if (isReversed) result.segments.Reverse();
-
-			if (IsClosed)
-				RemoveClosingLineSeg();
 
       // Reconstruction gave more points than the input had, so the plain polyline is used instead.
       if (ptCount > flatPath.Count)
@@ -658,13 +658,12 @@ namespace ClipperMultiPathsLib
 				IntPoint lastPt;
         MultiPathSegment lastSeg = segments[Count - 1];
         lastPt = lastSeg[lastSeg.Count - 1];
-        if (firstPt != lastPt)
-        {
-          List<IntPoint> path = new List<IntPoint>(2);
-					path.Add(lastPt);
-          path.Add(firstPt);
-          lastSeg = NewMultiPathSegment(CurveType.Line, path);
-				}
+        // Added even where lastPt == firstPt (a one point line that flattens to nothing), so that
+        // RemoveClosingLineSeg always takes away this segment and never a path's own.
+        List<IntPoint> path = new List<IntPoint>(2);
+        path.Add(lastPt);
+        path.Add(firstPt);
+        lastSeg = NewMultiPathSegment(CurveType.Line, path);
 			}
 		}
 
