@@ -29,6 +29,8 @@ namespace ClipperMultiPathsLib
     {
       if (i < 0 || i >= Count) return false;
       MultiPathList.RemoveAt(i);
+      // The paths after it move up, and their index, which Flatten writes into each Z, with them.
+      for (; i < Count; i++) MultiPathList[i].index = (ushort)i;
       return true;
     }
 

@@ -98,6 +98,15 @@ public class MultiPathsTests
   }
 
   [Fact]
+  public void RemoveAtKeepsTheLaterPathsReconstructable()
+  {
+    MultiPaths mps = Read("M 9,9 L 8,8");
+    mps.FromSvgString("<path refID=\"2\" d=\"" + Mixed + "\"/>");
+    mps.RemoveAt(0);
+    Assert.Equal(Text(mps[0]), Text(mps.Reconstruct(new List<IntPoint>(mps[0].Flatten()))));
+  }
+
+  [Fact]
   public void FlattenTagsEachPointAndAddsTheClosingEdge()
   {
     MultiPaths mps = Read("M 9,9 L 8,8");
