@@ -173,18 +173,18 @@ namespace ClipperMultiPathsLib
     */
     public MultiPath Reconstruct(List<IntPoint> flatPath)
     {
-      // This holds the last valid index, not the count. -1 means the list is empty.
-      int flatPathLen = flatPath.Count - 1;
+      // The index of the last point; -1 means the list is empty.
+      int lastIdx = flatPath.Count - 1;
       // This extra object really shouldn't be necessary but some temporary reconstructed
       // segments can later need to be changed to circles or ellipses.
       // Ideally these would be stored separately from the Mps's
       MultiPath result = new MultiPath(null, 0, false);
-      MultiPath mp = flatPathLen < 0 ? null : GetMultiPath(flatPath[0].Z);
+      MultiPath mp = lastIdx < 0 ? null : GetMultiPath(flatPath[0].Z);
 
       // Paths with fewer than 7 points are not worth reconstructing, so they are returned as a
       // single line segment.
-      if (flatPathLen < 0) return result;
-      else if (flatPathLen < 6) //almost the same as Degenerated
+      if (lastIdx < 0) return result;
+      else if (lastIdx < 6) //almost the same as Degenerated
       {
         result.NewMultiPathSegment(CurveType.Line, flatPath);
         result.IsClosed = mp != null && mp.IsClosed;
@@ -193,7 +193,7 @@ namespace ClipperMultiPathsLib
 
       // Both the first and last points must map into this object. Otherwise their Z values came
       // from elsewhere and segment lookups would be meaningless.
-      MultiPath mpLast = GetMultiPath(flatPath[flatPathLen].Z);
+      MultiPath mpLast = GetMultiPath(flatPath[lastIdx].Z);
       if (mp == null || mpLast == null)
         throw new MultiPathException("Reconstruct error: a vertex doesn't belong to this MultiPaths object");
       if (mp.IsClosed != mpLast.IsClosed)
@@ -206,7 +206,7 @@ namespace ClipperMultiPathsLib
       int idx = 0;
       // Skips leading points inserted by clipping that have no adjacent partner. They become a
       // plain line prefix.
-      while (idx < flatPathLen && 
+      while (idx < lastIdx && 
         !IsAdjacent(flatPath[idx].Z, flatPath[idx + 1].Z) &&
         !IsOverlap(flatPath[idx].Z, flatPath[idx + 1].Z)) idx++;
 
@@ -221,38 +221,38 @@ namespace ClipperMultiPathsLib
       if (mp.IsClosed && idx == 0)
       {
         //check if next-last point Z is adjacent last point Z
-        if (IsOverlap(flatPath[flatPathLen].Z, flatPath[0].Z))
-          subPath.Add(flatPath[flatPathLen]); //append and trim last point
-        else if (IsAdjacent(flatPath[0].Z, flatPath[flatPathLen].Z)) 
+        if (IsOverlap(flatPath[lastIdx].Z, flatPath[0].Z))
+          subPath.Add(flatPath[lastIdx]); //append and trim last point
+        else if (IsAdjacent(flatPath[0].Z, flatPath[lastIdx].Z)) 
         {
           //check for more adjacent points
           int i = 1;
           // Walks backwards from the end while the points stay adjacent, so a closed path's tail
-          // gets joined with its head into one sub path. flatPathLen is then shrunk so these
+          // gets joined with its head into one sub path. lastIdx is then shrunk so these
           // points are not processed twice.
-          while (i < flatPathLen &&
-            IsAdjacent(flatPath[flatPathLen - i].Z, flatPath[flatPathLen - i + 1].Z)) i++;
+          while (i < lastIdx &&
+            IsAdjacent(flatPath[lastIdx - i].Z, flatPath[lastIdx - i + 1].Z)) i++;
           //check for overlapping point
-          if (IsOverlap(flatPath[flatPathLen - i].Z, flatPath[flatPathLen - i + 1].Z))
-            subPath.Add(flatPath[flatPathLen - i]); //append overlap point and trim last point
+          if (IsOverlap(flatPath[lastIdx - i].Z, flatPath[lastIdx - i + 1].Z))
+            subPath.Add(flatPath[lastIdx - i]); //append overlap point and trim last point
           //append adjacent points
-          for (int j = 1; j <= i; j++) subPath.Add(flatPath[flatPathLen - i + j]);
-          flatPathLen -= i;
+          for (int j = 1; j <= i; j++) subPath.Add(flatPath[lastIdx - i + j]);
+          lastIdx -= i;
         }
       }
 
       // reconstruct the rest of the path and check for overlaps ...
-      while (idx <= flatPathLen)
+      while (idx <= lastIdx)
       {
         // gather the remaining flatPath points that are on the same segment 
         // into a sub path
         subPath.Add(flatPath[idx++]);
         // Points are collected while consecutive Zs are adjacent, which means they were produced
         // by the same segment.
-        while (idx <= flatPathLen && IsAdjacent(flatPath[idx - 1].Z, flatPath[idx].Z))
+        while (idx <= lastIdx && IsAdjacent(flatPath[idx - 1].Z, flatPath[idx].Z))
           subPath.Add(flatPath[idx++]);
         //check for overlaps ...
-        if (idx <= flatPathLen && IsOverlap(flatPath[idx].Z, flatPath[idx - 1].Z)) 
+        if (idx <= lastIdx && IsOverlap(flatPath[idx].Z, flatPath[idx - 1].Z)) 
           subPath.Add(flatPath[idx++]);
 
         mp = GetMultiPath(subPath[0].Z);
@@ -274,7 +274,7 @@ namespace ClipperMultiPathsLib
 
           mpTemp[i].AppendTo(mps);
         }
-        if (idx > flatPathLen) break;
+        if (idx > lastIdx) break;
         subPath.Clear();
         // The segment's end point is kept as the start of the next sub path, so the reconstructed
         // segments stay contiguous.
@@ -285,13 +285,13 @@ namespace ClipperMultiPathsLib
         if (IsOverlap(flatPath[idx - 1].Z, flatPath[idx].Z)) continue;
 
         //otherwise we need to add the next line segment 
-        while (idx < flatPathLen  && 
+        while (idx < lastIdx  && 
           !IsAdjacent(flatPath[idx - 1].Z, flatPath[idx].Z) && 
           !IsOverlap(flatPath[idx - 1].Z, flatPath[idx].Z))
           subPath.Add(flatPath[idx++]);
         // The final point is always appended, so the last line reaches the path end. This also
-        // advances idx past flatPathLen, which ends the loop.
-        if (idx == flatPathLen) subPath.Add(flatPath[idx++]);
+        // advances idx past lastIdx, which ends the loop.
+        if (idx == lastIdx) subPath.Add(flatPath[idx++]);
         result.NewMultiPathSegment(CurveType.Line, subPath);
         subPath.Clear();
         subPath.Add(flatPath[idx - 1]);
@@ -556,12 +556,12 @@ namespace ClipperMultiPathsLib
     public MultiPath Reconstruct(List<IntPoint> flatPath)
     {
       MultiPath result = new MultiPath(null, 0, false);
-			int flatPathLen = flatPath.Count - 1;
+			int lastIdx = flatPath.Count - 1;
 			// With fewer than 5 points there is nothing a curve can be rebuilt from, and any
 			// non-empty input becomes a line.
-			if (flatPathLen < 4)
+			if (lastIdx < 4)
       {
-        if (flatPathLen > 0) result.NewMultiPathSegment(CurveType.Line, flatPath);
+        if (lastIdx > 0) result.NewMultiPathSegment(CurveType.Line, flatPath);
 				return result;
       }
 
@@ -571,7 +571,7 @@ namespace ClipperMultiPathsLib
 			// Indexes 1 and len-1 are read instead of the ends, since the end points may be clip
 			// intersections whose Z came from a neighbouring segment.
 			int startId = (UInt16)(flatPath[1].Z >> 16) & 0xFFFF;
-      int endId = (UInt16)(flatPath[flatPathLen - 1].Z >> 16) & 0xFFFF;
+      int endId = (UInt16)(flatPath[lastIdx - 1].Z >> 16) & 0xFFFF;
       //probably superfluous ...
       if (startId != endId) throw new MultiPathException("Reconstruct error: mixing segments");
 
@@ -589,8 +589,8 @@ namespace ClipperMultiPathsLib
       if (isReversed) flatPath.Reverse();
 
       flatPath[0] = StripTop48Bits(flatPath[0]);
-      flatPath[flatPathLen] = StripTop48Bits(flatPath[flatPathLen]);
-      if (!mps.Reconstruct(flatPath[0], flatPath[flatPathLen], result))
+      flatPath[lastIdx] = StripTop48Bits(flatPath[lastIdx]);
+      if (!mps.Reconstruct(flatPath[0], flatPath[lastIdx], result))
       {
         if (isReversed) flatPath.Reverse();
         result.NewMultiPathSegment(CurveType.Line, flatPath);
