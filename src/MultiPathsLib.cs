@@ -407,7 +407,7 @@ namespace ClipperMultiPathsLib
           char type = pathCoords[0];
           pathCoords = pathCoords.Substring(1);
           AddStringToPath(pathCoords, path);
-          int ii = path.Count;
+          int ptCount = path.Count;
           // The last coordinate read becomes the start point of the next command's segment.
           lastCoord = path[path.Count - 1];
           switch (type)
@@ -415,9 +415,9 @@ namespace ClipperMultiPathsLib
             case 'L': if (mp == null) mp = NewMultiPath(0); mp.NewMultiPathSegment(CurveType.Line, path); break;
             case 'A':
               if (mp == null) mp = NewMultiPath(0);
-              // Each arc takes two new points (mid and end) after the shared start point. ii
-              // includes that start point, so ii / 2 rounds the leftover away.
-              for (int j = 0; j < ii / 2; j++)
+              // Each arc takes two new points (mid and end) after the shared start point. ptCount
+              // includes that start point, so ptCount / 2 rounds the leftover away.
+              for (int j = 0; j < ptCount / 2; j++)
               {
                 mp.NewMultiPathSegment(CurveType.Arc, path);
                 // Removing two points leaves the last end point at index 0, where it serves as the
@@ -427,7 +427,7 @@ namespace ClipperMultiPathsLib
               break;
             case 'C':
               if (mp == null) mp = NewMultiPath(0);
-              for (int j = 0; j < ii / 3; j++)
+              for (int j = 0; j < ptCount / 3; j++)
               {
                 mp.NewMultiPathSegment(CurveType.CubicBezier, path);
                 path.RemoveRange(0, 3);
@@ -435,7 +435,7 @@ namespace ClipperMultiPathsLib
               break;
             case 'Q':
               if (mp == null) mp = NewMultiPath(0);
-              for (int j = 0; j < ii / 2; j++)
+              for (int j = 0; j < ptCount / 2; j++)
               {
                 mp.NewMultiPathSegment(CurveType.QuadBezier, path);
                 path.RemoveRange(0, 2);
@@ -496,7 +496,7 @@ namespace ClipperMultiPathsLib
     /// 4. For curves - the start point can also be found in owner->path.back();
     ///    but it will be replaced if it's *not* the same as the first point in path.
     /// </summary>
-    public  MultiPathSegment NewMultiPathSegment(CurveType pt, List<IntPoint> path)
+    public  MultiPathSegment NewMultiPathSegment(CurveType curveType, List<IntPoint> path)
     {
       // Segments share end points with their neighbours, so a new segment must never follow an
       // incomplete one.
@@ -505,7 +505,7 @@ namespace ClipperMultiPathsLib
 
       MultiPathSegment mps;
       UInt16 mpsIdx = (UInt16) segments.Count;
-      switch (pt) {
+      switch (curveType) {
       case CurveType.Arc: mps = new MpsArc(this, mpsIdx); break;
       case CurveType.Line: mps = new MpsLine(this, mpsIdx); break;
       case CurveType.CubicBezier: mps = new MpsCBezier(this, mpsIdx); break;
