@@ -278,7 +278,6 @@ namespace ClipperMultiPathsLib
         subPath.Clear();
         // The segment's end point is kept as the start of the next sub path, so the reconstructed
         // segments stay contiguous.
-        mp = null;
         subPath.Add(flatPath[idx - 1]);
 
         //if advanced only because of an overlap ...                
@@ -542,7 +541,7 @@ namespace ClipperMultiPathsLib
       IntPoint result = ip;
       // Keeps only the sort word, so a segment's Reconstruct can tell these end points apart from
       // its own control points; those have Z == 0.
-      result.Z = ip.Z & 0xFFFF; //Strip mpRef and mpIdx
+      result.Z = ip.Z & 0xFFFF; //Strip mpRef, mpIdx and mpsIdx
       return result;
     }
 
@@ -570,8 +569,8 @@ namespace ClipperMultiPathsLib
 
 			// Indexes 1 and len-1 are read instead of the ends, since the end points may be clip
 			// intersections whose Z came from a neighbouring segment.
-			int startId = (UInt16)(flatPath[1].Z >> 16) & 0xFFFF;
-      int endId = (UInt16)(flatPath[lastIdx - 1].Z >> 16) & 0xFFFF;
+			int startId = (UInt16)(flatPath[1].Z >> 16);
+      int endId = (UInt16)(flatPath[lastIdx - 1].Z >> 16);
       //probably superfluous ...
       if (startId != endId) throw new MultiPathException("Reconstruct error: mixing segments");
 
@@ -657,23 +656,21 @@ namespace ClipperMultiPathsLib
 			if (IsValid())
       {
 				IntPoint firstPt = segments[0][0];
-				IntPoint lastPt;
         MultiPathSegment lastSeg = segments[Count - 1];
-        lastPt = lastSeg[lastSeg.Count - 1];
+        IntPoint lastPt = lastSeg[lastSeg.Count - 1];
         // Added even where lastPt == firstPt (a one point line that flattens to nothing), so that
         // RemoveClosingLineSeg always takes away this segment and never a path's own.
         List<IntPoint> path = new List<IntPoint>(2);
         path.Add(lastPt);
         path.Add(firstPt);
-        lastSeg = NewMultiPathSegment(CurveType.Line, path);
+        NewMultiPathSegment(CurveType.Line, path);
 			}
 		}
 
 		private void RemoveClosingLineSeg()
 		{
-      // A non-short-circuit & is used here, so IsValid is always evaluated. Only the last segment
-      // is removed, and only when more than one segment exists.
-      if (Count > 1 & IsValid()) RemoveLast();
+      // Only the last segment is removed, and only when more than one segment exists.
+      if (Count > 1 && IsValid()) RemoveLast();
     }
 
 		public List<IntPoint> Flatten()
@@ -863,8 +860,7 @@ namespace ClipperMultiPathsLib
 
         double nx = startPt.X - origin.X;
         double ny = startPt.Y - origin.Y;
-        int i = 0;
-        for (; i < steps; ++i)
+        for (int i = 0; i < steps; ++i)
         {
           this.owner.FlattenAdd(this, new IntPoint(
             Globals.Round(origin.X + nx),
@@ -877,7 +873,6 @@ namespace ClipperMultiPathsLib
         }
         this.owner.FlattenAdd(this, ctrls[2]);
       }
-      return;
     }
     
 		internal override bool Reconstruct(IntPoint startPt, IntPoint endPt, MultiPath mp)
